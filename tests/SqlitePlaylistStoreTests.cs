@@ -116,6 +116,75 @@ public sealed class SqlitePlaylistStoreTests : IDisposable
         Assert.Equal(["/c.mp3", "/a.mp3", "/b.mp3"], Paths((await LoadAsync(created.Id))!));
     }
 
+    [Fact]
+    public async Task Names_BlankOrNullAreRefusedAndWriteNothing()
+    {
+        var created = await _store.CreateAsync("Mix");
+
+        await Assert.ThrowsAsync<ArgumentException>(() => _store.CreateAsync(null!));
+        await Assert.ThrowsAsync<ArgumentException>(() => _store.CreateAsync("   "));
+        await Assert.ThrowsAsync<ArgumentException>(() => _store.RenameAsync(created.Id, ""));
+
+        Assert.Equal(["Mix"], (await _store.LoadAllAsync()).Select(p => p.Name));
+    }
+
+    [Fact]
+    public async Task Names_TakenIgnoringCaseAreRefusedButOwnCaseChangeGoesThrough()
+    {
+        var mix = await _store.CreateAsync("Mix");
+        var other = await _store.CreateAsync("Other");
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => _store.CreateAsync("MIX"));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => _store.RenameAsync(other.Id, "mix"));
+        await _store.RenameAsync(mix.Id, "MIX");
+
+        Assert.Equal(["MIX", "Other"], (await _store.LoadAllAsync()).Select(p => p.Name));
+    }
+
+    [Fact]
+    public async Task Rename_UnknownIdThrows()
+    {
+        await Assert.ThrowsAsync<InvalidOperationException>(() => _store.RenameAsync(42, "Mix"));
+    }
+
+    [Fact]
+    public async Task AddTracks_SkipsEmptyBlankAndCaseDuplicatesAndContinuesNumbering()
+    {
+        var created = await _store.CreateAsync("Mix");
+
+        Assert.Equal(0, await _store.AddTracksAsync(created.Id, []));
+        Assert.Equal(2, await AddAsync(created.Id, "/a.mp3", " ", "/b.mp3", "/A.MP3"));
+        Assert.Equal(1, await AddAsync(created.Id, "/B.mp3", "/c.mp3"));
+
+        var playlist = (await LoadAsync(created.Id))!;
+        Assert.Equal(["/a.mp3", "/b.mp3", "/c.mp3"], Paths(playlist));
+        Assert.Equal([0, 1, 2], playlist.Items.Select(i => i.Order));
+    }
+
+    [Fact]
+    public async Task RemoveItems_LeavesItemsOfAnotherPlaylist()
+    {
+        var mine = await CreateWithTracksAsync("Mine", "/a.mp3");
+        var theirs = await CreateWithTracksAsync("Theirs", "/b.mp3");
+
+        await _store.RemoveItemsAsync(mine.Id, [theirs.Items[0].Id]);
+
+        Assert.Equal(["/b.mp3"], Paths((await LoadAsync(theirs.Id))!));
+    }
+
+    [Fact]
+    public async Task Reorder_RefusesRepeatsIgnoresUnknownIdsAndKeepsUnlistedInPreviousOrder()
+    {
+        var created = await CreateWithTracksAsync("Mix", "/a.mp3", "/b.mp3", "/c.mp3");
+        var (a, b, c) = (created.Items[0].Id, created.Items[1].Id, created.Items[2].Id);
+
+        await Assert.ThrowsAsync<ArgumentException>(() => _store.ReorderAsync(created.Id, [a, a]));
+        await _store.ReorderAsync(created.Id, [c, b, a]);
+        await _store.ReorderAsync(created.Id, [a, 999]);
+
+        Assert.Equal(["/a.mp3", "/c.mp3", "/b.mp3"], Paths((await LoadAsync(created.Id))!));
+    }
+
     private Task<int> AddAsync(int playlistId, params string[] paths) =>
         _store.AddTracksAsync(playlistId, paths.Select(path => new Track { FilePath = path }).ToList());
 
